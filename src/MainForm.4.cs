@@ -134,9 +134,6 @@ namespace TelmeTor
             ResumeLayout(false);
         }
 
-        // Sidebar button that opens the focus / do-not-disturb menu.
-        Button btnFocus;
-
         void CreateFocusButton()
         {
             btnFocus = new Button
