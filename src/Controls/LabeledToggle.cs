@@ -64,18 +64,7 @@ namespace TelmeTor.Controls
 
             int sw = SwitchW, sh = SwitchH;
             RectangleF track = new RectangleF(flip ? Width - sw - 1 : 1, (Height - sh) / 2f, sw, sh);
-            Color fill = Checked ? OnColor : OffColor;
-            if (!Enabled) fill = TelmeTor.Services.ThemeManager.MixColors(fill, back, 0.55f);
-
-            using (var path = SettingsPalette.Rounded(track, sh / 2f))
-            using (var b = new SolidBrush(fill)) g.FillPath(b, path);
-
-            // The knob is inset 3 pixels inside the track on each side, so its diameter is the
-            // track height minus 6.
-            float knob = sh - 6;
-            float kx = Checked ? (track.Right - 3 - knob) : (track.X + 3);
-            using (var b = new SolidBrush(Enabled ? KnobColor : TelmeTor.Services.ThemeManager.MixColors(KnobColor, back, 0.45f)))
-                g.FillEllipse(b, kx, track.Y + 3, knob, knob);
+            DrawSwitch(g, track, back);
 
             Rectangle textArea = flip
                 ? new Rectangle(0, 0, Width - sw - DpiHelper.S(8), Height)

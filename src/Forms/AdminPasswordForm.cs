@@ -597,17 +597,7 @@ namespace TelmeTor.Forms
 
             protected override void OnPaintBackground(PaintEventArgs e)
             {
-                Graphics g = e.Graphics;
-                g.Clear(Parent != null ? Parent.BackColor : BackColor);
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                using (GraphicsPath path = SettingsPalette.Rounded(
-                    new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), DpiHelper.S(10)))
-                {
-                    using (var fill = new SolidBrush(CardBack))
-                        g.FillPath(fill, path);
-                    using (var pen = new Pen(BorderColor))
-                        g.DrawPath(pen, path);
-                }
+                SettingsCard.PaintCard(e.Graphics, this, CardBack, BorderColor);
             }
         }
 

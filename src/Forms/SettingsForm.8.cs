@@ -56,7 +56,7 @@ namespace TelmeTor.Forms
                 // user to open it sets one, and no check against an older password happens.
                 if (string.IsNullOrEmpty(f.AdminHash))  // first network access
                 {
-                    using (var dlg = new AdminPasswordForm(true))
+                    using (var dlg = new AdminPasswordForm(true, null, false))
                     {
                         if (dlg.ShowDialog(this) != DialogResult.OK) return null;
                         string h, s; PasswordHelper.CreateHash(dlg.Password, out h, out s);
@@ -91,7 +91,7 @@ namespace TelmeTor.Forms
                 using (var dlg = new AdminPasswordForm(false,
                            p => PasswordHelper.Verify(p, current.AdminHash,
                                                       current.AdminSalt),
-                           resetAllowed: true))
+                           canReset: true))
                 {
                     var r = dlg.ShowDialog(this);
                     if (r == DialogResult.OK) return f;
