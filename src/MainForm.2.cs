@@ -196,7 +196,7 @@ namespace TelmeTor
         {
             if (_locked) return;
             // الحد المجاني: خدمتان فقط (الخدمات المخفية لا تُحتسب)
-            if (LicenseManager.IsFree && _services.Count(x => _settings.HiddenServiceIds == null ||
+            if (TelmeTor.Services.LicenseManager.IsFree && _services.Count(x => _settings.HiddenServiceIds == null ||
                     !_settings.HiddenServiceIds.Contains(x.Id)) >= 2)
             {
                 UpgradeForm.ShowFor(this, L.T("الرخصة المجانية تسمح بخدمتين فقط."));

@@ -589,7 +589,7 @@ namespace TelmeTor.Forms
         /// Keys are the sync item ids checked in _syncState and _teamSyncChecks, for example
         /// "workspaces", "replies" and "waAutoRefresh".
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, string> SyncItemLabels =
+        internal static readonly System.Collections.Generic.Dictionary<string, string> SyncItemLabels =
             new System.Collections.Generic.Dictionary<string, string>
             {
                 { "services", "الخدمات (القائمة والترتيب والخيارات)" },
