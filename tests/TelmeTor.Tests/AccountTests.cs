@@ -11,7 +11,6 @@ using Xunit;
 namespace TelmeTor.Tests
 {
     /// <summary>AccountService against the account-server stand-in, started here on a free port.</summary>
-    [Collection("account")]
     public class AccountTests
     {
         internal static StandInServer StartServer()

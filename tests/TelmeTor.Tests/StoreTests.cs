@@ -7,7 +7,6 @@ using Xunit;
 
 namespace TelmeTor.Tests
 {
-    [Collection("data folder")]
     public class StoreTests
     {
         [Fact]
