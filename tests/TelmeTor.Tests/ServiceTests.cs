@@ -71,19 +71,30 @@ namespace TelmeTor.Tests
         }
 
         [Fact]
-        public void TranslationFallsBackToTheLiteral()
+        public void EnglishComesFromTheLanguageFileAndFallsBack()
         {
             try
             {
-                L.Init("xx");
+                L.Init("xx");   // an unknown language is English
                 Assert.Equal("en", L.Code);
-                Assert.Equal("لا يوجد نص", L.T("لا يوجد نص"));
-                Assert.Equal("عدد 3", L.F("عدد {0}", 3));
-                Assert.Equal("عدد {1}", L.F("عدد {1}", 3));
+                Assert.Equal("Update now", L.T("تحديث الآن"));
+                Assert.Equal("Update 2.1 is ready to install", L.F("التحديث {0} جاهز للتثبيت", "2.1"));
+                Assert.Equal("لا يوجد نص بهذا الاسم", L.T("لا يوجد نص بهذا الاسم"));
+                // Too few arguments for the translation and for the Arabic format: the literal.
+                Assert.Equal("التحديث {0} جاهز للتثبيت", L.F("التحديث {0} جاهز للتثبيت"));
                 L.Init("ar");
-                Assert.Equal("كلمة", L.T("كلمة"));
+                Assert.Equal("تحديث الآن", L.T("تحديث الآن"));
             }
             finally { L.Init("ar"); }
+        }
+
+        [Fact]
+        public void BrowserExtensionFilesAreWrittenOut()
+        {
+            string folder = BrowserExtension.Extract();
+            Assert.Equal(BrowserExtension.Folder, folder);
+            Assert.Contains("content.js", File.ReadAllText(Path.Combine(folder, "manifest.json")));
+            Assert.Contains("telmetor://whatsapp?phone=", File.ReadAllText(Path.Combine(folder, "content.js")));
         }
     }
 }
