@@ -564,6 +564,7 @@ namespace TelmeTor
 
         private void MainForm_Shown(object sender, EventArgs e)
         {
+            SelectFirstShownIfNeeded();
             PreloadAllServices();
             ShowSignInGateIfNeeded();
 

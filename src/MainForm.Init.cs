@@ -81,6 +81,8 @@ namespace TelmeTor
             ApplyTheme();
             StartStageTimers();
             SetupLayoutDiag();
+            // With "lock at start" on, or closed while locked, the program opens locked.
+            if (_settings.LockOnStartup || _settings.LockedAtExit) LockNow();
             Shown += MainForm_Shown;
         }
 

@@ -48,6 +48,8 @@ namespace TelmeTor
             // leave the list scrolled past its end.
             _servicesHost.Resize += (s, e) => LayoutServicesScroll();
             flowServices.SizeChanged += (s, e) => LayoutServicesScroll();
+            // The bottom buttons are fitted again whenever the sidebar's height changes.
+            panelSidebar.Resize += (s, e) => FitSidebarBottom();
             _servicesHost.MouseWheel += ServicesMouseWheel;
             flowServices.MouseWheel += ServicesMouseWheel;
             LayoutServicesScroll();

@@ -131,6 +131,8 @@ namespace TelmeTor
 
         private void NewWorkspaceFor(string serviceId)
         {
+            // Free licenses are sent to the upgrade prompt before the dialog opens, as in Settings.
+            if (LicenseManager.IsFree) { UpgradeForm.ShowFor(this, L.T("الأقسام غير متوفرة في الرخصة المجانية.")); return; }
             if (_settings.Workspaces == null) _settings.Workspaces = new List<WorkspaceItem>();
             using (var form = new SectionEditForm(L.T("قسم جديد"), "", TeamConfigured(), false,
                 _services, _settings.Workspaces, null))

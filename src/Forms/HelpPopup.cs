@@ -32,8 +32,12 @@ namespace TelmeTor.Forms
             _current = popup;
 
             // anchor geometry in screen coordinates, from the Windows API;
-            // falls back to the cursor position
-            Rectangle anchorRect = GetWindowRect(anchor.Handle, out RECT rc)
+            // falls back to the cursor position (also where the API is missing, as under Mono)
+            RECT rc = default(RECT);
+            bool found;
+            try { found = GetWindowRect(anchor.Handle, out rc); }
+            catch (EntryPointNotFoundException) { found = false; }
+            Rectangle anchorRect = found
                 ? Rectangle.FromLTRB(rc.Left, rc.Top, rc.Right, rc.Bottom)
                 : new Rectangle(Cursor.Position, Size.Empty);
 

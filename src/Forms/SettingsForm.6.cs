@@ -252,7 +252,9 @@ namespace TelmeTor.Forms
                 SendMessage(target.Handle, WM_SETREDRAW, new IntPtr(1), IntPtr.Zero);
                 _freezeDepth--;
                 // RDW_INVALIDATE | RDW_ERASE | RDW_ALLCHILDREN | RDW_UPDATENOW | RDW_FRAME
-                RedrawWindow(target.Handle, IntPtr.Zero, IntPtr.Zero, 0x585);
+                // Mono has no RedrawWindow; the target is invalidated instead.
+                try { RedrawWindow(target.Handle, IntPtr.Zero, IntPtr.Zero, 0x585); }
+                catch (EntryPointNotFoundException) { target.Invalidate(true); }
             }
         }
 
