@@ -202,7 +202,7 @@ namespace TelmeTor.Services
             if (!string.IsNullOrEmpty(error) || string.IsNullOrEmpty(code))
             {
                 IsWaiting = false;
-                LastError = L.F("تعذّر تسجيل الدخول: {0}", string.IsNullOrEmpty(error) ? "no code" : error);
+                LastError = L.F("تعذّر تسجيل الدخول: {0}", string.IsNullOrEmpty(error) ? L.T("لا يوجد رمز") : error);
                 RaiseChanged();
                 return;
             }
