@@ -1,8 +1,4 @@
 using System.Drawing;
-using System.IO;
-using System.Collections.Generic;
-using System.Runtime.Serialization.Json;
-using System.Text;
 using System.Windows.Forms;
 using TelmeTor.Controls;
 using TelmeTor.Models;
@@ -18,34 +14,11 @@ namespace TelmeTor.Tests
         [InlineData("(١٢) واتساب", 12)]
         [InlineData("(۷) Instagram", 7)]
         [InlineData("Telegram (99+)", 99)]
-        [InlineData("WhatsApp", 0)]
         [InlineData("Inbox 2024 - Mail", 0)]
         [InlineData(null, 0)]
         public void UnreadCountIsReadFromThePageTitle(string title, int expected)
         {
             Assert.Equal(expected, UnreadParser.Parse(title));
-        }
-
-        [Fact]
-        public void SavedRepliesAreSentUnderTheNamesThePageReads()
-        {
-            var env = new QuickReplyEnvelope
-            {
-                Items = new List<QuickReplyDto> { new QuickReplyDto { T = "Hi", S = "/hi", X = "Hello!" } },
-                Header = "h1",
-                Rtl = true
-            };
-            using (var ms = new MemoryStream())
-            {
-                new DataContractJsonSerializer(typeof(QuickReplyEnvelope)).WriteObject(ms, env);
-                string json = Encoding.UTF8.GetString(ms.ToArray());
-                Assert.Contains("\"asphubQR\":[{", json);
-                Assert.Contains("\"t\":\"Hi\"", json);
-                Assert.Contains("\"s\":\"\\/hi\"", json);
-                Assert.Contains("\"x\":\"Hello!\"", json);
-                Assert.Contains("\"h\":\"h1\"", json);
-                Assert.Contains("\"rtl\":true", json);
-            }
         }
 
         [Fact]

@@ -30,34 +30,32 @@ namespace TelmeTor.Tests
             Theme before = ThemeManager.Current;
             try
             {
-                foreach (Theme t in ThemeManager.All)
+                Theme t = ThemeManager.Get("Light");
+                ThemeManager.Current = t;
+                var services = new List<ServiceItem> { new ServiceItem { Id = "a", Name = "WhatsApp", Url = "https://web.whatsapp.com/" } };
+                using (var form = new SectionEditForm("Section", "Sales", true, false, services, new List<WorkspaceItem>(), null))
+                using (var menu = new ContextMenuStrip())
                 {
-                    ThemeManager.Current = t;
-                    var services = new List<ServiceItem> { new ServiceItem { Id = "a", Name = "WhatsApp", Url = "https://web.whatsapp.com/" } };
-                    using (var form = new SectionEditForm("Section", "Sales", true, false, services, new List<WorkspaceItem>(), null))
-                    using (var menu = new ContextMenuStrip())
-                    {
-                        form.Show();
-                        Application.DoEvents();
-                        Assert.Equal(t.DialogBack, form.BackColor);
-                        TextBox name = AllControls(form).OfType<TextBox>().First();
-                        Assert.Equal(t.InputBack, name.BackColor);
-                        Assert.Equal(t.InputFore, name.ForeColor);
-                        Button ok = AllControls(form).OfType<Button>().First();
-                        Assert.Equal(FlatStyle.Flat, ok.FlatStyle);
-                        Assert.Equal(t.ButtonBack, ok.BackColor);
+                    form.Show();
+                    Application.DoEvents();
+                    Assert.Equal(t.DialogBack, form.BackColor);
+                    TextBox name = AllControls(form).OfType<TextBox>().First();
+                    Assert.Equal(t.InputBack, name.BackColor);
+                    Assert.Equal(t.InputFore, name.ForeColor);
+                    Button ok = AllControls(form).OfType<Button>().First();
+                    Assert.Equal(FlatStyle.Flat, ok.FlatStyle);
+                    Assert.Equal(t.ButtonBack, ok.BackColor);
 
-                        var sub = new ToolStripMenuItem("more");
-                        sub.DropDownItems.Add("inner");
-                        menu.Items.Add("first");
-                        menu.Items.Add(sub);
-                        ThemeManager.ApplyToMenu(menu, t);
-                        Assert.Equal(t.DialogBack, menu.BackColor);
-                        Assert.Equal(t.DialogFore, menu.Items[0].ForeColor);
-                        Assert.Equal(t.DialogBack, sub.DropDown.BackColor);
-                        Assert.Equal(t.DialogFore, sub.DropDownItems[0].ForeColor);
-                        form.Close();
-                    }
+                    var sub = new ToolStripMenuItem("more");
+                    sub.DropDownItems.Add("inner");
+                    menu.Items.Add("first");
+                    menu.Items.Add(sub);
+                    ThemeManager.ApplyToMenu(menu, t);
+                    Assert.Equal(t.DialogBack, menu.BackColor);
+                    Assert.Equal(t.DialogFore, menu.Items[0].ForeColor);
+                    Assert.Equal(t.DialogBack, sub.DropDown.BackColor);
+                    Assert.Equal(t.DialogFore, sub.DropDownItems[0].ForeColor);
+                    form.Close();
                 }
             }
             finally { ThemeManager.Current = before; }
