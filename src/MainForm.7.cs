@@ -114,6 +114,10 @@ namespace TelmeTor
                 Font = new Font("Segoe UI", 9f)
             };
             _tip.SetToolTip(_qrBarSave, L.T("حفظ النص المحدد في النصوص المحفوظة (Ctrl+Shift+S)"));
+            // Docking runs from the last control added, so the hint added first fills what the
+            // buttons leave.
+            _qrBar.Controls.Add(_qrBarHint);
+            _qrBar.Controls.Add(_qrBarManage);
             _qrBar.Controls.Add(_qrBarSave);
             panelContent.Controls.Add(_qrBar);
             // SendToBack puts the bar at the end of the z-order, so it docks first and takes the

@@ -134,8 +134,10 @@ namespace TelmeTor
                 {
                     // الأقسام غير المشمولة تُبقى كما هي في ملف الفريق.
                     TeamFile current = TeamSync.Read(path);
+                    // A file that stays locked reads as null, and the push then waits for the next try.
+                    if (current == null && System.IO.File.Exists(path)) throw new System.IO.IOException("ملف الفريق مستخدم من جهاز آخر");
                     // Services and workspaces fall back to local data when the file lacks them.
-                    // Replies not synced are written as null.
+                    // Replies not synced go as null, and the file keeps its own.
                     List<ServiceItem> outServices = items.Contains("services") || current == null || current.Services == null
                         ? services : current.Services;
                     List<WorkspaceItem> outWorkspaces = items.Contains("workspaces") || current == null || current.Workspaces == null

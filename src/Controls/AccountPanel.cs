@@ -98,7 +98,8 @@ namespace TelmeTor.Controls
             }
             catch { }
             // Subscribe before the first Rebuild and refresh so a change raised by RefreshAsync is
-            // not missed; Dispose removes this handler again.
+            // not missed; Dispose removes this handler again. A handle made anew subscribes once.
+            AccountService.Changed -= OnAccountChanged;
             AccountService.Changed += OnAccountChanged;
             Rebuild();
             AccountService.RefreshAsync(false);

@@ -32,9 +32,11 @@ namespace TelmeTor.Controls {
             // wide as the requested size, capped at 32; if none qualifies, the last one that
             // loaded is kept.
             foreach (int sz in new[] { 256, 128, 64, 48, 32 }) {
+                Bitmap tried = _icon;
                 try {
                     if (AppIconProvider.Icon != null) using (var ico = new Icon(AppIconProvider.Icon, sz, sz)) _icon = ico.ToBitmap();
                 } catch { _icon = null; }
+                if (tried != null && tried != _icon) tried.Dispose();
                 if (_icon != null && _icon.Width >= Math.Min(sz, 32)) break;
             }
             Size = new Size(220, 56);

@@ -180,9 +180,8 @@ namespace TelmeTor.Controls {
                                 g.Restore(st);
                             } else {
                                 using (var ab = new SolidBrush(InitialColor(b.Title))) g.FillPath(ab, circle);
-                                // This reads Title only after trimming it. A title made only of
-                                // whitespace fails here, on Substring(0, 1).
-                                string letter = string.IsNullOrEmpty(b.Title) ? "?" : b.Title.Trim().Substring(0, 1).ToUpperInvariant();
+                                // A title that is empty or only whitespace shows "?".
+                                string letter = string.IsNullOrWhiteSpace(b.Title) ? "?" : b.Title.Trim().Substring(0, 1).ToUpperInvariant();
                                 TextRenderer.DrawText(g, letter, _initial, ir, Color.White, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                             }
                         }

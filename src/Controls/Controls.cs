@@ -333,8 +333,8 @@ namespace TelmeTor.Controls
             // The handler is copied to a local first, so an unsubscribe between the null check and
             // the call cannot cause a null invoke.
             _skip.Click += (s, e) => { var h = SkipRequested; if (h != null) h(this, EventArgs.Empty); };
-            _skip.MouseEnter += (s, e) => _skip.Font = new Font(_skip.Font, FontStyle.Underline);
-            _skip.MouseLeave += (s, e) => _skip.Font = new Font(_skip.Font, FontStyle.Regular);
+            _skip.MouseEnter += (s, e) => { Font old = _skip.Font; _skip.Font = new Font(old, FontStyle.Underline); old.Dispose(); };
+            _skip.MouseLeave += (s, e) => { Font old = _skip.Font; _skip.Font = new Font(old, FontStyle.Regular); old.Dispose(); };
             _card.Controls.Add(_brand);
             _card.Controls.Add(_notice);
             _card.Controls.Add(_account);

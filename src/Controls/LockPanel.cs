@@ -667,8 +667,9 @@ namespace TelmeTor.Controls
         {
             if (disposing)
             {
-                // The timers and the tooltip are not children of the panel, so they are disposed
-                // here by hand.
+                // The timers, the tooltip, the logo and the title are not children of the panel, so
+                // they are disposed here by hand.
+                _logo.Dispose(); _lblTitle.Font.Dispose(); _lblTitle.Dispose();
                 _inputTimer.Dispose();
                 _shakeTimer.Dispose();
                 _tip.Dispose();

@@ -230,6 +230,8 @@ namespace TelmeTor.Controls
     public class TimeUpDown : DomainUpDown
     {
         private bool _setting;
+        // The time last chosen; text that can't be read when leaving the field falls back to it.
+        private int _chosen;
         public event EventHandler ValueChanged;
 
         public TimeUpDown()
@@ -238,7 +240,7 @@ namespace TelmeTor.Controls
             TextAlign = HorizontalAlignment.Center;
             // The list holds 288 entries, 00:00 through 23:55. It wraps around at midnight.
             for (int m = 0; m < 24 * 60; m += 5) Items.Add(Format(m));
-            SelectedItemChanged += (s, e) => { if (!_setting && ValueChanged != null) ValueChanged(this, EventArgs.Empty); };
+            SelectedItemChanged += (s, e) => { if (!UserEdit) _chosen = Parse(Text, _chosen); if (!_setting && ValueChanged != null) ValueChanged(this, EventArgs.Empty); };
         }
 
         private static string Format(int minutes)
@@ -251,7 +253,7 @@ namespace TelmeTor.Controls
             DateTime dt;
             // Parsing uses the invariant culture so 24-hour input works regardless of the user's
             // locale. Text that cannot be parsed returns the fallback.
-            if (DateTime.TryParseExact((text ?? "").Trim(), new[] { "HH:mm", "H:mm", "HH", "H" },
+            if (DateTime.TryParseExact((text ?? "").Trim(), new[] { "HH:mm", "H:mm", "HH", "%H" },
                 System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
                 return dt.Hour * 60 + dt.Minute;
             return fallback;
@@ -262,7 +264,7 @@ namespace TelmeTor.Controls
             get { return Parse(Text, 0); }
             set
             {
-                string text = Format(Math.Max(0, Math.Min(value, 24 * 60 - 1)));
+                string text = Format(_chosen = Math.Max(0, Math.Min(value, 24 * 60 - 1)));
                 int i = Items.IndexOf(text);
                 if (i < 0)
                 {
@@ -291,7 +293,7 @@ namespace TelmeTor.Controls
             int before = SelectedIndex;
             // Typed text is turned into an item on leaving the field. Invalid text falls back to
             // the current value. The event is raised only if the selection actually moved.
-            Minutes = Parse(Text, Minutes);
+            Minutes = Parse(Text, _chosen);
             if (SelectedIndex != before && ValueChanged != null) ValueChanged(this, EventArgs.Empty);
             base.OnValidating(e);
         }

@@ -19,6 +19,13 @@ namespace TelmeTor.Forms
         private ServiceItem _editing;
         private bool _loading;
 
+        protected override void Dispose(bool disposing)
+        {
+            // Once opened, the sections list lives in the drop-down and not in the form.
+            if (disposing && _secDrop != null) _secDrop.Dispose();
+            base.Dispose(disposing);
+        }
+
         [DllImport("uxtheme.dll", EntryPoint = "SetWindowTheme", CharSet = CharSet.Unicode)]
         private static extern int SetWindowTheme(IntPtr hWnd, string pszSubAppName, string pszSubIdList);
 

@@ -210,6 +210,9 @@ namespace TelmeTor.Forms
                     // yield null.
                     return i > 0 ? Convert.FromBase64String(url.Substring(i + 8)) : null;
                 }
+                // Only a web address is fetched, never a file or a network share the page names.
+                Uri target;
+                if (!Uri.TryCreate(url, UriKind.Absolute, out target) || (target.Scheme != Uri.UriSchemeHttp && target.Scheme != Uri.UriSchemeHttps)) return null;
                 using (var wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.UserAgent] = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) TelmeTor";
@@ -225,8 +228,9 @@ namespace TelmeTor.Forms
 
         private void AddCandidate(byte[] data)
         {
-            // Ignore empty payloads and anything over 5 MB before trying to decode it.
-            if (data == null || data.Length == 0 || data.Length > 5 * 1024 * 1024) return;
+            // Ignore empty payloads and anything over 5 MB before trying to decode it, and anything
+            // that arrives after the dialog was disposed, since nothing would free its bitmap.
+            if (IsDisposed || data == null || data.Length == 0 || data.Length > 5 * 1024 * 1024) return;
             try
             {
                 Bitmap bmp;

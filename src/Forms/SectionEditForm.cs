@@ -19,6 +19,7 @@ namespace TelmeTor.Forms
         private readonly HashSet<string> _moveOnly = new HashSet<string>();
         private bool _suppressCheck;
         private readonly string _sectionId;            // null creating new
+        private readonly bool _showScope;              // _chkLocal.Visible reads false once the dialog has closed
         private Dictionary<string, string> _wsNames;   // workspace id -> name at this moment
 
         /// <summary>
@@ -29,7 +30,7 @@ namespace TelmeTor.Forms
         /// <summary>
         /// A hidden scope box never yields local-only, even when localOnly was passed as true.
         /// </summary>
-        public bool LocalOnly { get { return _chkLocal.Visible && _chkLocal.Checked; } }
+        public bool LocalOnly { get { return _showScope && _chkLocal.Checked; } }
 
         /// <summary>
         /// Relies on list items being added in the same order as _services, so item i is service i.
@@ -76,7 +77,7 @@ namespace TelmeTor.Forms
             _chkLocal.AutoSize = true;
             _chkLocal.Location = new Point(16, 76);
             _chkLocal.Checked = localOnly;
-            _chkLocal.Visible = showScope;
+            _chkLocal.Visible = _showScope = showScope;
 
             int y = showScope ? 110 : 82;
             var lblSvc = new Label { Text = L.T("خدمات هذا القسم:"), AutoSize = true, Location = new Point(16, y) };

@@ -197,10 +197,12 @@ namespace TelmeTor.Forms
 
         private void RefreshSpellStatus()
         {
+            // The old labels, their fonts and their tooltip entries are freed before new ones are made.
+            foreach (Control old in _spellStatus.Controls.Cast<Control>().ToList()) { old.Font.Dispose(); old.Dispose(); }
             _spellStatus.Controls.Clear();
-            // The tooltip is created once and reused across rechecks. Clearing the panel's
-            // controls does not remove its tooltip entries.
+            // The tooltip is created once and reused across rechecks.
             if (_spellTip == null) _spellTip = new ToolTip { AutoPopDelay = 30000, InitialDelay = 300 };
+            else _spellTip.RemoveAll();
             foreach (var grp in SpellCheckLanguages.StatusGroups())
             {
                 var status = grp.Key;

@@ -240,6 +240,8 @@ namespace TelmeTor.Models
             copy.TeamKnownIds = TeamKnownIds == null ? null : new List<string>(TeamKnownIds);
             copy.TeamSyncItems = TeamSyncItems == null ? null : new List<string>(TeamSyncItems);
             copy.HiddenServiceIds = HiddenServiceIds == null ? null : new List<string>(HiddenServiceIds);
+            copy.PendingProfileDeletes = PendingProfileDeletes == null ? null : new List<string>(PendingProfileDeletes);
+            copy.TipsShown = TipsShown == null ? null : new List<string>(TipsShown);
             copy.LicenseKeepServiceIds = LicenseKeepServiceIds == null ? null : new List<string>(LicenseKeepServiceIds);
             copy.LicenseTrialSeenFor = LicenseTrialSeenFor == null ? null : new List<string>(LicenseTrialSeenFor);
             return copy;

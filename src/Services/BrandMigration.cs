@@ -168,7 +168,9 @@ namespace TelmeTor.Services
                 if (installed == null || installed < cur)
                 {
                     CopyFolder(System.Windows.Forms.Application.StartupPath, UpdateManager.InstallDir);
-                    if (!File.Exists(newExe))
+                    // The folder copy carries the exe under its own name; under the old name it is
+                    // copied again as the new exe, over an older one.
+                    if (!string.Equals(Path.GetFileName(System.Windows.Forms.Application.ExecutablePath), Path.GetFileName(newExe), StringComparison.OrdinalIgnoreCase))
                     {
                         File.Copy(System.Windows.Forms.Application.ExecutablePath, newExe, true);
                         string cfg = System.Windows.Forms.Application.ExecutablePath + ".config";

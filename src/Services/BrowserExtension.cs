@@ -165,9 +165,9 @@ namespace TelmeTor.Services
         {
             string folder = Extract();
             if (folder == null) return null;
-            try { Process.Start(new ProcessStartInfo(browser.Exe, browser.ExtensionsUrl) { UseShellExecute = false }); }
+            try { using (Process.Start(new ProcessStartInfo(browser.Exe, browser.ExtensionsUrl) { UseShellExecute = false })) { } }
             catch (Exception ex) { AppLog.Error("BrowserExtension.OpenBrowser", ex); }
-            try { Process.Start("explorer.exe", "\"" + folder + "\""); } catch { }
+            try { using (Process.Start("explorer.exe", "\"" + folder + "\"")) { } } catch { }
             return folder;
         }
 

@@ -151,6 +151,7 @@ namespace TelmeTor.Services
         public static Bitmap TagIcon(ServiceItem svc, string tag, string baseName)
         {
             if (svc == null || svc.CustomIcon) return null;
+            Bitmap bmp = null;   // freed when the service's icon can't be drawn onto it
             try
             {
                 Bitmap basePng = null;
@@ -195,7 +196,7 @@ namespace TelmeTor.Services
                 if (string.IsNullOrWhiteSpace(src) || !System.IO.File.Exists(src)) return null;
                 // The fallback is always 256x256, so k is 1 and the design coordinates are used as
                 // they are.
-                Bitmap bmp = new Bitmap(256, 256, PixelFormat.Format32bppArgb);
+                bmp = new Bitmap(256, 256, PixelFormat.Format32bppArgb);
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -226,7 +227,7 @@ namespace TelmeTor.Services
                 }
                 return bmp;
             }
-            catch { return null; }
+            catch { if (bmp != null) bmp.Dispose(); return null; }
         }
 
         public static Bitmap InstagramTagIcon(ServiceItem svc, string tag)

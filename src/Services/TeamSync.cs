@@ -292,6 +292,8 @@ namespace TelmeTor.Services
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             var current = Read(path);
+            // A file that stays locked reads as null; writing then would drop what only it holds.
+            if (current == null && File.Exists(path)) throw new IOException("ملف الفريق مستخدم من جهاز آخر");
             var file = new TeamFile
             {
                 Revision = Math.Max(knownRevision, current == null ? 0 : current.Revision) + 1,

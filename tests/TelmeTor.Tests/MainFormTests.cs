@@ -281,13 +281,24 @@ namespace TelmeTor.Tests
                 using (MainForm form = Open())
                 {
                     Assert.Equal(DockStyle.Left, Field<Panel>(form, "panelSidebar").Dock);
+                    var shown = new System.Collections.Generic.List<string>();
                     InSettings(form, s =>
                     {
                         Field<ComboBox>(s, "cmbSidebar").SelectedIndex = 1;   // right
+                        Page(s, "الإشعارات");
+                        TimeUpDown from = Field<TimeUpDown>(s, "dtpDndStart");
+                        foreach (string typed in new[] { "7", "seven" })   // typed, then the field is left
+                        {
+                            from.Text = typed;
+                            typeof(TimeUpDown).GetMethod("OnValidating", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(from, new object[] { new System.ComponentModel.CancelEventArgs() });
+                            shown.Add(from.Text);
+                        }
                         ApplyReviewed(s);
                     });
                     Assert.Equal(DockStyle.Right, Field<Panel>(form, "panelSidebar").Dock);
                     Assert.Equal("Right", SettingsStore.Load().SidebarPosition);
+                    Assert.Equal(new[] { "07:00", "07:00" }, shown);   // an hour alone is read; text that can't be read keeps the time
+                    Assert.Equal(7 * 60, SettingsStore.Load().DndStartMinutes);
                 }
             }
         }
@@ -336,6 +347,10 @@ namespace TelmeTor.Tests
                 {
                     Assert.Contains(L.T("الرخصة المجانية تسمح بـ 3 نصوص محفوظة فقط."), UpgradePrompt(Field<Button>(form, "btnQuickReply").PerformClick));
                     Assert.Equal(3, QuickReplyStore.Load().Count);
+                    Button manage = Field<Button>(form, "_qrBarManage");
+                    Assert.Same(form, manage.FindForm());   // on the bar above the page, where it opens them
+                    WithDialog<SettingsForm>(manage.PerformClick,
+                        s => Assert.Equal("النصوص المحفوظة", Field<System.Collections.Generic.List<string>>(s, "_sectionNames")[Field<int>(s, "_currentSection")]));
 
                     string json = (string)Call(form, "QuickRepliesJsonFor", "mail");
                     Assert.Contains("\"asphubQR\":[{\"s\":\"hi\",\"t\":\"Hello\",\"x\":\"Hello there\"},{\"s\":\"\",\"t\":\"Pay\",\"x\":\"Cash or card\"}]", json);
@@ -522,6 +537,49 @@ namespace TelmeTor.Tests
                     return exe;
                 }
             throw new InvalidOperationException("no version resource");
+        }
+
+        [Fact]
+        public void TheIconPickerOffersThePagesWebIconAndNotAFileOnThisComputer()
+        {
+            string disk = Path.Combine(TestData.NewFolder(), "disk.png");
+            using (var red = new System.Drawing.Bitmap(16, 16)) red.Save(disk, System.Drawing.Imaging.ImageFormat.Png);
+            byte[] icon;
+            using (var blue = new System.Drawing.Bitmap(32, 32))
+            using (var ms = new MemoryStream()) { blue.Save(ms, System.Drawing.Imaging.ImageFormat.Png); icon = ms.ToArray(); }
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            string page = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var site = new System.Net.HttpListener();
+            site.Prefixes.Add(page);
+            site.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        System.Net.HttpListenerContext c = site.GetContext();
+                        byte[] body = c.Request.Url.AbsolutePath == "/icon.png" ? icon : c.Request.Url.AbsolutePath == "/"
+                            ? System.Text.Encoding.UTF8.GetBytes("<html><head><link rel=\"icon\" href=\"" + new Uri(disk) + "\"><link rel=\"icon\" href=\"/icon.png\"></head></html>") : null;
+                        c.Response.StatusCode = body == null ? 404 : 200;
+                        if (body != null) c.Response.OutputStream.Write(body, 0, body.Length);
+                        c.Response.Close();
+                    }
+                }
+                catch (System.Net.HttpListenerException) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                using (var picker = new IconPickerForm(new ServiceItem { Id = "site", Name = "Site", Url = page }, null))
+                    WithDialog<IconPickerForm>(() => picker.ShowDialog(), d =>
+                    {
+                        for (int i = 0; i < 500 && Field<Label>(d, "_status").Text == L.T("جارٍ جلب أيقونات الموقع…"); i++) Pump();
+                        Assert.Single(Field<System.Collections.IList>(d, "_items"));
+                    });
+            }
+            finally { site.Close(); }
         }
 
         [Fact]

@@ -32,6 +32,11 @@ namespace TelmeTor.Tests
             Assert.Equal("h", TeamSync.Read(path).AdminHash);
             Assert.Equal(3, TeamSync.WriteV4(path, 1, services, new List<WorkspaceItem>(), null, null).Revision);
             Assert.Equal("h", TeamSync.Read(path).AdminHash);
+
+            // While another machine holds the file, the read gives nothing and the write waits for the next push.
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Throws<IOException>(() => TeamSync.WriteV4(path, 3, services, new List<WorkspaceItem>(), null, null));
+            Assert.Equal("h", TeamSync.Read(path).AdminHash);
         }
 
         [Fact]
