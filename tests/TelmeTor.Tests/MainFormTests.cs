@@ -570,16 +570,25 @@ namespace TelmeTor.Tests
                 }
                 catch (System.Net.HttpListenerException) { }
             }) { IsBackground = true }.Start();
+            SynchronizationContext before = SynchronizationContext.Current;
             try
             {
                 using (var picker = new IconPickerForm(new ServiceItem { Id = "site", Name = "Site", Url = page }, null))
+                {
+                    // The downloads' continuations come back through the dialog's message loop, as on the program's UI thread.
+                    SynchronizationContext.SetSynchronizationContext(new FormContext(picker));
                     WithDialog<IconPickerForm>(() => picker.ShowDialog(), d =>
                     {
                         for (int i = 0; i < 500 && Field<Label>(d, "_status").Text == L.T("جارٍ جلب أيقونات الموقع…"); i++) Pump();
                         Assert.Single(Field<System.Collections.IList>(d, "_items"));
                     });
+                }
             }
-            finally { site.Close(); }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(before);
+                site.Close();
+            }
         }
 
         [Fact]
