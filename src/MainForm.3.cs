@@ -259,9 +259,7 @@ namespace TelmeTor
                 if (!string.IsNullOrEmpty(json) && json != "null" && json.StartsWith("\""))
                 {
                     string url = Regex.Unescape(json.Substring(1, json.Length - 2));
-                    // Only a web address is fetched, never a file or a network share the page names.
-                    Uri target;
-                    if (Uri.TryCreate(url, UriKind.Absolute, out target) && (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps))
+                    if (IconPickerForm.IsWebAddress(url))
                     using (var wc = new WebClient())
                     {
                         Task<byte[]> download = wc.DownloadDataTaskAsync(url);

@@ -210,9 +210,7 @@ namespace TelmeTor.Forms
                     // yield null.
                     return i > 0 ? Convert.FromBase64String(url.Substring(i + 8)) : null;
                 }
-                // Only a web address is fetched, never a file or a network share the page names.
-                Uri target;
-                if (!Uri.TryCreate(url, UriKind.Absolute, out target) || (target.Scheme != Uri.UriSchemeHttp && target.Scheme != Uri.UriSchemeHttps)) return null;
+                if (!IsWebAddress(url)) return null;
                 using (var wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.UserAgent] = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) TelmeTor";
@@ -224,6 +222,17 @@ namespace TelmeTor.Forms
                 }
             }
             catch { return null; }
+        }
+
+        /// <summary>
+        /// Only a web address is fetched for an icon, never a file or a network share that a page
+        /// names.
+        /// </summary>
+        internal static bool IsWebAddress(string url)
+        {
+            Uri target;
+            return Uri.TryCreate(url, UriKind.Absolute, out target)
+                && (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps);
         }
 
         private void AddCandidate(byte[] data)
