@@ -13,13 +13,18 @@ namespace TelmeTor.Tests
     /// <summary>AccountService against the account-server stand-in, started here on a free port.</summary>
     public class AccountTests
     {
-        internal static StandInServer StartServer()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var server = new StandInServer(port, "agent@example.org");
+            return port;
+        }
+
+        internal static StandInServer StartServer()
+        {
+            var server = new StandInServer(FreePort(), "agent@example.org");
             AccountService.Server = server.Url + "/";
             return server;
         }

@@ -547,10 +547,7 @@ namespace TelmeTor.Tests
             byte[] icon;
             using (var blue = new System.Drawing.Bitmap(32, 32))
             using (var ms = new MemoryStream()) { blue.Save(ms, System.Drawing.Imaging.ImageFormat.Png); icon = ms.ToArray(); }
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            string page = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            string page = "http://127.0.0.1:" + AccountTests.FreePort() + "/";
             var site = new System.Net.HttpListener();
             site.Prefixes.Add(page);
             site.Start();
